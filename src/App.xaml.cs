@@ -1,0 +1,6 @@
+using System.Windows;
+
+namespace Stem_Splitter {
+    public partial class App : Application {
+    }
+}
