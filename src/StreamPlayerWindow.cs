@@ -322,7 +322,7 @@ namespace Stem_Splitter
 
                 // The first audible track fixes the mixer's sample rate and channel count.
                 // MixingSampleProvider needs every input in that same float format, so the tracks
-                // below are resampled or widened to match it.
+                // below are resampled, widened or narrowed to match it.
                 var first = new AudioFileReader(audible[0].FilePath) { CurrentTime = ClampTime(startPosition, audible[0].Duration) };
                 audible[0].Reader = first;
                 int sampleRate = first.WaveFormat.SampleRate;
@@ -343,13 +343,15 @@ namespace Stem_Splitter
                     // Sample rates must match the first track before mixing. For example, a 48000
                     // Hz track is resampled to 44100 Hz when the first track is 44100 Hz.
                     if (reader.WaveFormat.SampleRate != sampleRate) provider = new WdlResamplingSampleProvider(provider, sampleRate);
-                    // Only mono to stereo is converted here; any other channel mismatch passes
-                    // through unchanged.
+                    // Mono is widened to stereo and stereo narrowed to mono; any other channel
+                    // mismatch passes through unchanged.
                     if (provider.WaveFormat.Channels != channels)
                     {
                         provider = provider.WaveFormat.Channels == 1 && channels == 2
                             ? new MonoToStereoSampleProvider(provider)
-                            : provider;
+                            : provider.WaveFormat.Channels == 2 && channels == 1
+                                ? new StereoToMonoSampleProvider(provider)
+                                : provider;
                     }
                     var volume = new VolumeSampleProvider(provider) { Volume = track.Volume };
                     track.VolumeProvider = volume;
@@ -401,9 +403,10 @@ namespace Stem_Splitter
                 // Window_Closing is used.
                 if (_isClosing) return _lastKnownPosition;
 
-                // All readers were started together, so the first live reader stands for the
-                // shared position. A reader disposed during a rebuild falls back to the last known
-                // position.
+                // A short track stays at its own end, so the furthest live reader stands for the
+                // shared position. A reader disposed during a rebuild is skipped; with no live
+                // reader the last known position is used.
+                TimeSpan? furthest = null;
                 foreach (var track in _tracks)
                 {
                     var reader = track.Reader;
@@ -412,13 +415,13 @@ namespace Stem_Splitter
                         try
                         {
                             var position = reader.CurrentTime;
-                            _lastKnownPosition = position;
-                            return position;
+                            if (furthest == null || position > furthest) furthest = position;
                         }
                         catch (ObjectDisposedException) { }
                         catch (NullReferenceException) { }
                     }
                 }
+                if (furthest != null) _lastKnownPosition = furthest.Value;
                 return _lastKnownPosition;
             }
         }
