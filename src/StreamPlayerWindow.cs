@@ -468,9 +468,13 @@ namespace Stem_Splitter
             _lastKnownPosition = pos;
 
             // Because the mixer never ends on its own, reaching the longest track's duration while
-            // playing rebuilds the playback, stopped, at zero.
+            // playing rebuilds the playback, stopped, at zero. The rebuild shows time and cursors
+            // at zero itself, so the old position is not written over them.
             if (_duration > TimeSpan.Zero && pos >= _duration && _output?.PlaybackState == PlaybackState.Playing)
+            {
                 BuildPlayback(TimeSpan.Zero, false);
+                return;
+            }
 
             TimeText.Text = $"{pos:mm\\:ss\\.fff} / {_duration:mm\\:ss\\.fff}";
             foreach (var track in _tracks) UpdateCursor(track);
