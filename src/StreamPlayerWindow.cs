@@ -329,7 +329,7 @@ namespace Stem_Splitter
                 int channels = first.WaveFormat.Channels;
                 // ReadFully keeps the mixer returning silence after every input has ended, so the
                 // output never stops by itself. The end of the song is detected in
-                // UpdateTimeAndCursors by comparing the position with _duration.
+                // UpdateTimeAndCursors by comparing the position with the longest audible track.
                 _mixer = new MixingSampleProvider(WaveFormat.CreateIeeeFloatWaveFormat(sampleRate, channels)) { ReadFully = true };
 
                 foreach (var track in audible)
@@ -344,14 +344,14 @@ namespace Stem_Splitter
                     // Hz track is resampled to 44100 Hz when the first track is 44100 Hz.
                     if (reader.WaveFormat.SampleRate != sampleRate) provider = new WdlResamplingSampleProvider(provider, sampleRate);
                     // Mono is widened to stereo and stereo narrowed to mono; any other channel
-                    // mismatch passes through unchanged.
+                    // mismatch is mapped channel by channel onto the mixer's channel count.
                     if (provider.WaveFormat.Channels != channels)
                     {
                         provider = provider.WaveFormat.Channels == 1 && channels == 2
                             ? new MonoToStereoSampleProvider(provider)
                             : provider.WaveFormat.Channels == 2 && channels == 1
                                 ? new StereoToMonoSampleProvider(provider)
-                                : provider;
+                                : new MultiplexingSampleProvider(new[] { provider }, channels);
                     }
                     var volume = new VolumeSampleProvider(provider) { Volume = track.Volume };
                     track.VolumeProvider = volume;
@@ -467,10 +467,11 @@ namespace Stem_Splitter
             var pos = CurrentPosition;
             _lastKnownPosition = pos;
 
-            // Because the mixer never ends on its own, reaching the longest track's duration while
-            // playing rebuilds the playback, stopped, at zero. The rebuild shows time and cursors
-            // at zero itself, so the old position is not written over them.
-            if (_duration > TimeSpan.Zero && pos >= _duration && _output?.PlaybackState == PlaybackState.Playing)
+            // Because the mixer never ends on its own, reaching the end of the longest audible
+            // track while playing rebuilds the playback, stopped, at zero. The rebuild shows time
+            // and cursors at zero itself, so the old position is not written over them.
+            var audibleEnd = _tracks.Where(t => t.Reader != null).Select(t => t.Duration).DefaultIfEmpty(TimeSpan.Zero).Max();
+            if (_duration > TimeSpan.Zero && pos >= audibleEnd && _output?.PlaybackState == PlaybackState.Playing)
             {
                 BuildPlayback(TimeSpan.Zero, false);
                 return;
@@ -604,9 +605,9 @@ namespace Stem_Splitter
                 // gives about 3307.5 frames per bucket.
                 double samplesPerBucket = Math.Max(1.0, totalSamples / (double)b);
                 var values = new float[b];
-                // About a quarter second per read. At 44100 Hz stereo that is 22050 floats, with
-                // at least 1024 frames.
-                var buffer = new float[Math.Max(reader.WaveFormat.SampleRate * channels / 4, channels * 1024)];
+                // About a quarter second of whole frames per read. At 44100 Hz stereo that is 22050
+                // floats, with at least 1024 frames.
+                var buffer = new float[Math.Max(reader.WaveFormat.SampleRate / 4 * channels, channels * 1024)];
                 long sampleIndex = 0;
                 int read;
                 while ((read = reader.Read(buffer, 0, buffer.Length)) > 0)
