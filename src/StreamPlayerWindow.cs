@@ -600,11 +600,11 @@ namespace Stem_Splitter
                 int channels = Math.Max(1, reader.WaveFormat.Channels);
                 long totalSamples = Math.Max(1L, (long)(reader.TotalTime.TotalSeconds * reader.WaveFormat.SampleRate));
                 // Between 32 and buckets values. At least 32 are kept even for very short files.
-                int b = Math.Max(32, Math.Min(buckets, (int)Math.Min(int.MaxValue, totalSamples)));
+                int bucketCount = Math.Max(32, Math.Min(buckets, (int)Math.Min(int.MaxValue, totalSamples)));
                 // For example, 3 minutes at 44100 Hz is 7,938,000 frames, which over 2400 buckets
                 // gives about 3307.5 frames per bucket.
-                double samplesPerBucket = Math.Max(1.0, totalSamples / (double)b);
-                var values = new float[b];
+                double samplesPerBucket = Math.Max(1.0, totalSamples / (double)bucketCount);
+                var values = new float[bucketCount];
                 // About a quarter second of whole frames per read. At 44100 Hz stereo that is 22050
                 // floats, with at least 1024 frames.
                 var buffer = new float[Math.Max(reader.WaveFormat.SampleRate / 4 * channels, channels * 1024)];
@@ -619,7 +619,7 @@ namespace Stem_Splitter
                         for (int c = 0; c < channels && i + c < read; c++) max = Math.Max(max, Math.Abs(buffer[i + c]));
                         // The clamp keeps rounding at the very end from indexing past the last
                         // bucket.
-                        int bucket = (int)Math.Min(b - 1, sampleIndex / samplesPerBucket);
+                        int bucket = (int)Math.Min(bucketCount - 1, sampleIndex / samplesPerBucket);
                         if (max > values[bucket]) values[bucket] = Math.Clamp(max, 0, 1);
                         sampleIndex++;
                     }
