@@ -1,4 +1,4 @@
-#pragma warning disable CS0067, CS8632
+#pragma warning disable CS8632
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -526,7 +526,6 @@ namespace Stem_Splitter
                 Color = color;
                 Name = streamName.Replace('_', ' ');
                 IsAvailable = File.Exists(filePath);
-                // By default all available tracks are on and missing ones are off.
                 IsActive = IsAvailable;   // Default: alle verfügbaren Spuren aktiv, fehlende aus.
                 if (IsAvailable)
                 {
